@@ -147,13 +147,15 @@ namespace PeltaLix
                     XmlWriterSettings xmlSettings = new XmlWriterSettings();
                     // UnicodeEncoding is UTF-16 little-endian, written with a byte-order mark.
                     xmlSettings.Encoding = new UnicodeEncoding();
-                    XmlWriter writer = XmlWriter.Create(currentFileName, xmlSettings);
-                    root.WriteTo(writer);
-                    writer.Close();
+                    using (XmlWriter writer = XmlWriter.Create(currentFileName, xmlSettings))
+                    {
+                        root.WriteTo(writer);
+                    }
                     return currentFileName;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    AddLogMessage("Save failed: " + e.Message);
                     return "";
                 }
             }
@@ -182,8 +184,9 @@ namespace PeltaLix
                     File.WriteAllBytes(currentFileName, binaryDataRaw);
                     return currentFileName;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    AddLogMessage("Save failed: " + e.Message);
                     return "";
                 }
             }
@@ -315,6 +318,7 @@ namespace PeltaLix
                         AddLogMessage("Component " + name + ", " + enabled + ", " + start + " to " + end + ", notes: " + notes);
                     }
                 }
+                componentKeys.Close();
             }
         }
 
@@ -452,38 +456,48 @@ namespace PeltaLix
                 previousEnabled[id] = LoadComponentEnableFlag(id);
             // The cancel flag is checked only before each component starts. A connect and collect
             // already running always finishes first.
-            foreach (int id in components.Keys)
+            try
             {
-                if (!m_IsTroubleShooting)
+                foreach (int id in components.Keys)
                 {
-                    AddLogMessage("Troubleshooting canceled.");
-                    break;
-                }
-                if (pause)
-                {
-                    // Yes tests the component and No skips it. Cancel leaves the loop without the
-                    // "canceled" log line, but enable flags are still restored.
-                    var result = MessageBox.Show("Test component: " + components[id] + "?", "Confirmation", MessageBoxButton.YesNoCancel);
-                    if (result == MessageBoxResult.No)
+                    if (!m_IsTroubleShooting)
                     {
-                        AddLogMessage("Skipped component " + components[id]);
-                        continue;
-                    }
-                    else if (result == MessageBoxResult.Cancel)
+                        AddLogMessage("Troubleshooting canceled.");
                         break;
+                    }
+                    if (pause)
+                    {
+                        // Yes tests the component and No skips it. Cancel leaves the loop without the
+                        // "canceled" log line, but enable flags are still restored.
+                        var result = MessageBox.Show("Test component: " + components[id] + "?", "Confirmation", MessageBoxButton.YesNoCancel);
+                        if (result == MessageBoxResult.No)
+                        {
+                            AddLogMessage("Skipped component " + components[id]);
+                            continue;
+                        }
+                        else if (result == MessageBoxResult.Cancel)
+                            break;
+                    }
+                    // Disable all
+                    foreach (int i in components.Keys)
+                        SaveComponentEnableFlag(i, false);
+                    // Enable one
+                    SaveComponentEnableFlag(id, true);
+                    AddLogMessage("Now testing component " + components[id] + " enabled");
+                    // Flags are written before connecting, so the new connection starts with only this
+                    // component enabled.
+                    Connectv3();
+                    CollectSync();
+                    // Disconnecting each round means the next round's flags are picked up by a fresh
+                    // connection.
+                    Disconnect();
                 }
-                // Disable all
-                foreach (int i in components.Keys)
-                    SaveComponentEnableFlag(i, false);
-                // Enable one
-                SaveComponentEnableFlag(id, true);
-                AddLogMessage("Now testing component " + components[id] + " enabled");
-                // Flags are written before connecting, so the new connection starts with only this
-                // component enabled.
-                Connectv3();
-                CollectSync();
-                // Disconnecting each round means the next round's flags are picked up by a fresh
-                // connection.
+            }
+            catch (Exception e)
+            {
+                // A failed registry write, connect or collect ends the run here; the restore
+                // below still runs.
+                AddLogMessage("Troubleshooting failed: " + e.Message);
                 Disconnect();
             }
             // Restore enables

@@ -186,8 +186,8 @@ namespace PeltaLix
 
             m_Collected = true;
             m_Collecting = true;
-            // BeginInvoke queues the work without waiting. An exception from collect would surface
-            // on the worker thread, not in this caller.
+            // BeginInvoke queues the work without waiting. An exception from collect is caught on
+            // the worker thread and never reaches this caller.
             m_Dispatcher.BeginInvoke(DispatcherPriority.Normal, new NoParametersDelegate(this.ThreadCollect));
                        
                         
@@ -205,8 +205,15 @@ namespace PeltaLix
                 Trace.Assert(m_MinotecSystemInfo != null);
 
                 // Runs on the worker thread. It blocks the dispatcher until collection finishes,
-                // so other dispatcher calls wait behind it.
-                m_MinotecSystemInfo.collect("");
+                // so other dispatcher calls wait behind it. A failed collect must not end the
+                // worker or leave the collecting flag set.
+                try
+                {
+                    m_MinotecSystemInfo.collect("");
+                }
+                catch (Exception)
+                {
+                }
 
                 m_Collected = true;
                 m_Collecting = false;

@@ -169,7 +169,13 @@ namespace PeltaLix
             Trace.Assert(m_SOLTEVAN != null);
             lock (m_SOLTEVAN)
             {
-                CollectInThread();
+                try
+                {
+                    CollectInThread();
+                }
+                catch (Exception)
+                {
+                }
 
                 m_Collected = true;
                 m_Collecting = false;
