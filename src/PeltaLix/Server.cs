@@ -94,9 +94,7 @@ namespace PeltaLix
                     {
                         // The submitted body is never read; only its declared length is logged
                         // before replying "OK".
-                        string disableSubmit = "OK";
-
-                        byte[] buffer = Encoding.UTF8.GetBytes(disableSubmit);
+                        byte[] buffer = Encoding.UTF8.GetBytes("OK");
 
                         response.ContentLength64 = buffer.Length;
 
