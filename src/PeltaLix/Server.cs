@@ -147,7 +147,7 @@ namespace PeltaLix
         function log(msg) {
             document.getElementById(""log"").innerHTML += ""<br>"" + msg;
         }
-        function erhe() {
+        function handleError() {
             log(""no princess sry"");
         }
         function collect() {
@@ -160,7 +160,7 @@ namespace PeltaLix
             MinotecSystemInfoX.sendSI(""http://localhost:8080/submit"");
             log(""done"");
         }
-        onerror = erhe;
+        onerror = handleError;
     </script>
     <button onclick=""javascript: collect();"">
         Collect</button>
