@@ -1,5 +1,3 @@
-using dalvatro;
-using obvonex;
 namespace PeltaLix
 {
     /// <summary>

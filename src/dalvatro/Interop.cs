@@ -1,5 +1,4 @@
 using System;
-using dalvatro;
 using System.Runtime.InteropServices;
 
 namespace dalvatro
